@@ -48,7 +48,7 @@ namespace WelbeNor
             bool tinh = false;
             foreach (var n in names)
             {
-                var dich = Path.Combine(phienBan, n.Substring(TienTo.Length).Replace('/', '\\'));
+                var dich = Path.Combine(phienBan, n.Substring(TienTo.Length).Replace('/', Path.DirectorySeparatorChar));
                 using (var nguon = asm.GetManifestResourceStream(n))
                 {
                     if (File.Exists(dich) && new FileInfo(dich).Length == nguon.Length) continue;

@@ -173,8 +173,8 @@ namespace WelbeNor
             if (string.Equals(p, TenExe, StringComparison.OrdinalIgnoreCase))
                 return Application.ExecutablePath;
 
-            var goc = Path.GetFullPath(thuMuc).TrimEnd('\\') + "\\";
-            var duong = Path.GetFullPath(Path.Combine(goc, p.Replace('/', '\\')));
+            var goc = Path.GetFullPath(thuMuc).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var duong = Path.GetFullPath(Path.Combine(goc, p.Replace('/', Path.DirectorySeparatorChar)));
             return duong.StartsWith(goc, StringComparison.OrdinalIgnoreCase) ? duong : null;
         }
 

@@ -9,6 +9,9 @@ namespace WelbeNor
         public const int WS_CHILD = 0x40000000, WS_POPUP = unchecked((int)0x80000000);
         public const int WS_CAPTION = 0x00C00000, WS_THICKFRAME = 0x00040000, WS_SYSMENU = 0x00080000;
         public const int WS_MINIMIZEBOX = 0x00020000, WS_MAXIMIZEBOX = 0x00010000;
+        public const int WM_NCLBUTTONDOWN = 0x00A1, WM_NCHITTEST = 0x0084, HTCAPTION = 2;
+        public const int CS_DROPSHADOW = 0x00020000;
+        public const int SW_SHOW = 5, SW_RESTORE = 9;
 
         [DllImport("user32.dll")] public static extern IntPtr SetParent(IntPtr child, IntPtr parent);
         [DllImport("user32.dll")] public static extern int GetWindowLong(IntPtr h, int i);
