@@ -247,7 +247,7 @@ internal class CuaSoGame : Form
             try { chu.BeginInvoke(new Action(() => { if (!dangThoat) Thoat(); })); } catch { }
         };
         Process p = flash;
-        Task.Factory.StartNew(() =>
+        Task.Run(() =>
         {
             for (int i = 0; i < 150 && !p.HasExited; i++)
             {
@@ -289,7 +289,7 @@ internal class CuaSoGame : Form
     public void ChoSanSang(Action xong)
     {
         Process p = flash;
-        Task.Factory.StartNew(() =>
+        Task.Run(() =>
         {
             for (int i = 0; i < 50; i++)
             {
