@@ -80,7 +80,9 @@ namespace Microsoft.Web.WebView2.Core
         internal string Trang { get; private set; } = "about:blank";
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
-        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested; // trang không được chạy ⇒ không mở cửa sổ nào
+#pragma warning disable CS0067 // trang không được chạy ⇒ không mở cửa sổ nào
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+#pragma warning restore CS0067
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)

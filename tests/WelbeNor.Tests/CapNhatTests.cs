@@ -42,12 +42,12 @@ public class CapNhatTests
         File.WriteAllText(Path.Combine(moi, "ui", "tin.html"), "hỏng");
         var cu = File.ReadAllBytes(Path.Combine(m.Cai, "WelbeNor.exe"));
         m.MoLauncher();
-        string cuaSo = null;
-        May.ChoDen(() => (cuaSo = XDoTool("search --name \"Thi.*ch\"")).Length > 0, 30, "không cảnh báo");
+        May.ChoDen(() => XDoTool("search --name \"^OK$\"").Length > 0, 30, "không cảnh báo"); // nút của hộp cảnh báo
         Assert.Equal(cu, File.ReadAllBytes(Path.Combine(m.Cai, "WelbeNor.exe")));
-        Assert.Empty(Directory.GetFiles(m.Cai, "*.*", SearchOption.AllDirectories).Where(f => f.EndsWith(".tai") || f.EndsWith(".old")));
+        Assert.DoesNotContain(Directory.GetFiles(m.Cai, "*.*", SearchOption.AllDirectories), f => f.EndsWith(".tai") || f.EndsWith(".old"));
         Assert.False(File.Exists(Path.Combine(m.Cai, "ui", "tin.html")));
-        XDoTool("key --window " + cuaSo.Split('\n')[0] + " Return");
+        foreach (var cuaSo in XDoTool("search --name \"Thi.*ch\"").Split('\n'))
+            XDoTool("key --window " + cuaSo + " Return");
         m.Gui("{\"t\":\"san\"}");
         Assert.Equal("1.5.3", m.Cho(d => May.Chu(d, "t") == "init")["version"]);
         Directory.Delete(moi, true);
