@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -42,12 +41,12 @@ public class CapNhatTests
         File.WriteAllText(Path.Combine(moi, "ui", "tin.html"), "hỏng");
         var cu = File.ReadAllBytes(Path.Combine(m.Cai, "WelbeNor.exe"));
         m.MoLauncher();
-        May.ChoDen(() => XDoTool("search --name \"^OK$\"").Length > 0, 30, "không cảnh báo"); // nút của hộp cảnh báo
+        May.ChoDen(() => May.XDoTool("search --name \"^OK$\"").Length > 0, 30, "không cảnh báo"); // nút của hộp cảnh báo
         Assert.Equal(cu, File.ReadAllBytes(Path.Combine(m.Cai, "WelbeNor.exe")));
         Assert.DoesNotContain(Directory.GetFiles(m.Cai, "*.*", SearchOption.AllDirectories), f => f.EndsWith(".tai") || f.EndsWith(".old"));
         Assert.False(File.Exists(Path.Combine(m.Cai, "ui", "tin.html")));
-        foreach (var cuaSo in XDoTool("search --name \"Thi.*ch\"").Split('\n'))
-            XDoTool("key --window " + cuaSo + " Return");
+        foreach (var cuaSo in May.XDoTool("search --name \"Thi\"").Split('\n'))
+            May.XDoTool("key --window " + cuaSo + " Return");
         m.Gui("{\"t\":\"san\"}");
         Assert.Equal("1.5.3", m.Cho(d => May.Chu(d, "t") == "init")["version"]);
         Directory.Delete(moi, true);
@@ -68,11 +67,4 @@ public class CapNhatTests
         }
     }
 
-    static string XDoTool(string thamSo)
-    {
-        var p = Process.Start(new ProcessStartInfo("xdotool", thamSo) { UseShellExecute = false, RedirectStandardOutput = true });
-        var ra = p.StandardOutput.ReadToEnd().Trim();
-        p.WaitForExit();
-        return ra;
-    }
 }

@@ -58,8 +58,7 @@ public class LauncherTests
         m.Hoi("{\"t\":\"register\",\"id\":1,\"username\":\"ga\",\"password\":\"mk1\"}", 1);
         m.Gui("{\"t\":\"login\",\"id\":2,\"username\":\"Ga\",\"password\":\"mk1\",\"luu\":true,\"nhoMk\":true}");
         Assert.Equal(70, m.Cho(d => May.Chu(d, "t") == "buoc")["pct"]);
-        May.ChoDen(() => m.DongLenh().Any(c => c.Contains("flashplayer.exe \"http://localhost:" + m.Cong + "/game/ga.swf\"")
-                                          || c.Contains("flashplayer.exe http://localhost:" + m.Cong + "/game/ga.swf")), 20, "Flash không mở");
+        May.ChoDen(() => m.CoFlash("ga"), 20, "Flash không mở");
         var tep = File.ReadAllText(Path.Combine(m.DuLieu, "tai_khoan.json"));
         Assert.Contains("\"id\":\"ga\"", tep);
         Assert.Contains("\"mk\":", tep);
@@ -70,15 +69,15 @@ public class LauncherTests
         Assert.Equal("Đã đổi mật khẩu.", m.Hoi("{\"t\":\"doiMk\",\"id\":5,\"username\":\"ga\",\"oldPassword\":\"mk1\",\"newPassword\":\"mk2\"}", 5)["msg"]);
         Assert.Equal("Đã cập nhật liên hệ: zalo", m.Hoi("{\"t\":\"capNhatLienHe\",\"id\":6,\"username\":\"ga\",\"password\":\"mk2\",\"contact\":\"zalo\"}", 6)["msg"]);
 
-        // Dưới Mono không thấy cửa sổ Flash ⇒ hết 15 s game tự đóng (xem HOST.md).
-        Assert.Equal("Flash Player không hiện cửa sổ.", m.Cho(d => May.Chu(d, "id") == "2", 40)["err"]);
-        m.Cho(d => May.Chu(d, "tin") == "ga đã thoát game.");
+        // Flash tắt ⇒ vỏ game tắt theo.
+        System.Diagnostics.Process.Start("pkill", "-f flashplayer.exe.*" + m.Cong + "/game/ga.swf").WaitForExit();
+        m.Cho(d => May.Chu(d, "tin") == "ga đã thoát game.", 10);
         m.Gui("{\"t\":\"choi\",\"id\":7,\"username\":\"ga\"}");
         Assert.Equal(70, m.Cho(d => May.Chu(d, "t") == "buoc" && May.Chu(d, "id") == "7")["pct"]);
     }
 
     [Fact]
-    public void DangNhap_SaiMatKhau_KhongLuu_ChoiKhongMk_MatMayChu()
+    public void DangNhap_SaiMatKhau_KhongLuu_ChuyenXepThoat_MatMayChu()
     {
         using var m = new May();
         m.MoLauncher();
@@ -89,6 +88,11 @@ public class LauncherTests
         m.Gui("{\"t\":\"login\",\"id\":4,\"username\":\"ga\",\"password\":\"mk\"}");
         m.Cho(d => May.Chu(d, "t") == "buoc");
         Assert.False(File.Exists(Path.Combine(m.DuLieu, "tai_khoan.json")));
+        m.Gui("{\"t\":\"chuyen\",\"username\":\"ga\"}");
+        m.Gui("{\"t\":\"xep\"}");
+        m.Gui("{\"t\":\"thoat\",\"username\":\"ga\"}");
+        m.Cho(d => May.Chu(d, "tin") == "ga đã thoát game.", 10);
+        May.ChoDen(() => !m.CoFlash("ga"), 10, "Flash còn chạy");
 
         m.DungMayChu();
         Assert.StartsWith("Không kết nối được máy chủ.", May.Chu(m.Hoi("{\"t\":\"news\",\"id\":5}", 5), "err"));
@@ -133,17 +137,25 @@ public class LauncherTests
     }
 
     [Fact]
-    public void KeoThuNho_MoLink_VaDong()
+    public void KeoThuNho_MoLink_DongKhiDangChoiThiHoi()
     {
-        // Mono ở đây không chuyển địa chỉ web cho trình duyệt nào, nên chỉ thấy được launcher vẫn chạy tiếp.
+        // Mono ở đây không chuyển địa chỉ web cho trình duyệt nào, nên với "mo" chỉ thấy được launcher vẫn chạy tiếp.
         using var m = new May();
         m.MoLauncher();
+        m.Hoi("{\"t\":\"register\",\"id\":1,\"username\":\"ga\",\"password\":\"mk\"}", 1);
+        m.Gui("{\"t\":\"login\",\"id\":2,\"username\":\"ga\",\"password\":\"mk\"}");
+        m.Cho(d => May.Chu(d, "t") == "buoc");
         foreach (var t in new[] { "keo", "min", "mo\",\"url\":\"file:///etc/passwd", "mo\",\"url\":\"http://localhost:" + m.Cong + "/" })
             m.Gui("{\"t\":\"" + t + "\"}");
         m.Gui("{\"t\":\"san\"}");
         m.Cho(d => May.Chu(d, "t") == "init");
         m.Gui("{\"t\":\"dong\"}");
+        May.ChoDen(() => May.XDoTool("search --name \"^No$\"").Length > 0, 10, "không hỏi");
+        Assert.False(m.Launcher.HasExited);
+        foreach (var cuaSo in May.XDoTool("search --name \"Thi\"").Split('\n'))
+            May.XDoTool("key --window " + cuaSo + " Return");
         Assert.True(m.Launcher.WaitForExit(20000));
+        May.ChoDen(() => !m.CoFlash("ga"), 10, "Flash còn chạy");
     }
 
     [Fact]

@@ -128,6 +128,17 @@ sealed class May : IDisposable
         return l;
     }
 
+    /// <summary>Chạy xdotool trên màn hình ảo (tìm cửa sổ, bấm phím); trả về những gì nó in.</summary>
+    public static string XDoTool(string thamSo)
+    {
+        var p = Process.Start(new ProcessStartInfo("xdotool", thamSo) { UseShellExecute = false, RedirectStandardOutput = true });
+        var ra = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        return ra;
+    }
+
+    public bool CoFlash(string user) => DongLenh().Any(c => c.Contains("flashplayer.exe http://localhost:" + Cong + "/game/" + user + ".swf"));
+
     public void Dispose()
     {
         foreach (var p in tienTrinh) try { p.Kill(); } catch { }
