@@ -239,7 +239,7 @@ internal class CuaSoGame : Form
                 WorkingDirectory = Path.GetDirectoryName(flashExe),
             });
         }
-        catch { xong(false); Close(); return; }
+        catch { xong(false); Thoat(); return; }
         flash.EnableRaisingEvents = true;
         // Cửa sổ Flash đóng ⇒ vỏ tắt theo
         flash.Exited += (s, e) =>

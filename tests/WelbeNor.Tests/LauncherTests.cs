@@ -99,6 +99,19 @@ public class LauncherTests
     }
 
     [Fact]
+    public void DangNhap_FlashKhongChayDuoc_TaiKhoanKhongKetODangChoi()
+    {
+        using var m = new May();
+        File.WriteAllText(Path.Combine(m.Cai, "hong.exe"), "không phải chương trình");
+        File.WriteAllText(Path.Combine(m.Cai, "launcher.json"), "{\"server\":\"http://localhost:" + m.Cong + "\",\"flash\":\"" + Path.Combine(m.Cai, "hong.exe") + "\"}");
+        m.MoLauncher();
+        m.Hoi("{\"t\":\"register\",\"id\":1,\"username\":\"ga\",\"password\":\"mk\"}", 1);
+        Assert.Equal("Flash Player không hiện cửa sổ.", m.Hoi("{\"t\":\"login\",\"id\":2,\"username\":\"ga\",\"password\":\"mk\"}", 2)["err"]);
+        m.Gui("{\"t\":\"san\"}");
+        Assert.Empty(Ten(m.Cho(d => May.Chu(d, "t") == "init")));
+    }
+
+    [Fact]
     public void XoaTaiKhoan_QuenMk_VaGopNhoIdCu()
     {
         using var m = new May();

@@ -103,7 +103,7 @@ sealed class May : IDisposable
     public Dictionary<string, object> Hoi(string json, object id, int giay = 30)
     {
         Gui(json);
-        return Cho(d => Equals(Chu(d, "id"), id.ToString()), giay);
+        return Cho(d => Equals(Chu(d, "id"), id.ToString()) && !d.ContainsKey("t"), giay); // trả lời, không phải "buoc"
     }
 
     public static string Chu(Dictionary<string, object> d, string k) => d.TryGetValue(k, out var v) && v != null ? v.ToString() : null;
