@@ -29,6 +29,7 @@ public class LauncherTests
         foreach (var f in new[] { "ui/index.html", "flash/flashplayer.exe", "Microsoft.Web.WebView2.WinForms.dll" })
             Assert.True(File.Exists(Path.Combine(goi[0], f)), f);
         Assert.False(File.Exists(Path.Combine(m.Cai, "Microsoft.Web.WebView2.WinForms.dll")));
+        Assert.NotEmpty(May.XDoTool("search --name \"Thi.* \\\\(ch\"")); // tiêu đề "… (chế độ thử)"
 
         var info = m.Hoi("{\"t\":\"info\",\"id\":1}", 1);
         Assert.True((bool)info["old"]);
