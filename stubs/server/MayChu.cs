@@ -99,11 +99,12 @@ static class MayChu
                 Json(c, new { ok = true, version = BanCapNhat, files = DanhSachCapNhat });
                 return;
         }
+        string tep = ThuMucCapNhat != null && duong.StartsWith("/capnhat/") && !duong.Contains("..")
+                     ? Path.Combine(ThuMucCapNhat, duong.Substring(9)) : null;
         if (duong.StartsWith("/game/") && duong.EndsWith(".swf"))
             Gui(c, "application/x-shockwave-flash", Encoding.ASCII.GetBytes("FWS\u000a" + duong));
-        else if (duong.StartsWith("/capnhat/") && ThuMucCapNhat != null
-                 && File.Exists(Path.Combine(ThuMucCapNhat, duong.Substring(9))) && !duong.Contains(".."))
-            Gui(c, "application/octet-stream", File.ReadAllBytes(Path.Combine(ThuMucCapNhat, duong.Substring(9))));
+        else if (tep != null && File.Exists(tep))
+            Gui(c, "application/octet-stream", File.ReadAllBytes(tep));
         else
         {
             c.Response.StatusCode = 404;

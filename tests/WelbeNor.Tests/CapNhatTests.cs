@@ -45,8 +45,7 @@ public class CapNhatTests
         Assert.Equal(cu, File.ReadAllBytes(Path.Combine(m.Cai, "WelbeNor.exe")));
         Assert.DoesNotContain(Directory.GetFiles(m.Cai, "*.*", SearchOption.AllDirectories), f => f.EndsWith(".tai") || f.EndsWith(".old"));
         Assert.False(File.Exists(Path.Combine(m.Cai, "ui", "tin.html")));
-        foreach (var cuaSo in May.XDoTool("search --name \"Thi\"").Split('\n'))
-            May.XDoTool("key --window " + cuaSo + " Return");
+        May.BamEnterCuaSoLauncher();
         m.Gui("{\"t\":\"san\"}");
         Assert.Equal("1.5.3", m.Cho(d => May.Chu(d, "t") == "init")["version"]);
         Directory.Delete(moi, true);
@@ -66,5 +65,4 @@ public class CapNhatTests
             Directory.Delete(moi, true);
         }
     }
-
 }

@@ -166,8 +166,7 @@ public class LauncherTests
         m.Gui("{\"t\":\"dong\"}");
         May.ChoDen(() => May.XDoTool("search --name \"^No$\"").Length > 0, 10, "không hỏi");
         Assert.False(m.Launcher.HasExited);
-        foreach (var cuaSo in May.XDoTool("search --name \"Thi\"").Split('\n'))
-            May.XDoTool("key --window " + cuaSo + " Return");
+        May.BamEnterCuaSoLauncher();
         Assert.True(m.Launcher.WaitForExit(20000));
         May.ChoDen(() => !m.CoFlash("ga"), 10, "Flash còn chạy");
     }

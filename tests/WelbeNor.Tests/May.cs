@@ -137,6 +137,13 @@ sealed class May : IDisposable
         return ra;
     }
 
+    /// <summary>Bấm Enter vào mọi cửa sổ mang tiêu đề launcher (hộp hỏi, hộp cảnh báo): chọn nút mặc định.</summary>
+    public static void BamEnterCuaSoLauncher()
+    {
+        foreach (var cuaSo in XDoTool("search --name \"Thi\"").Split('\n'))
+            XDoTool("key --window " + cuaSo + " Return");
+    }
+
     public bool CoFlash(string user) => DongLenh().Any(c => c.Contains("flashplayer.exe http://localhost:" + Cong + "/game/" + user + ".swf"));
 
     public void Dispose()
