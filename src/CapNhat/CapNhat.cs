@@ -141,8 +141,8 @@ namespace WelbeNor
                         var cu = duong + ".old";
                         if (File.Exists(cu)) File.Delete(cu);
                         if (File.Exists(duong)) File.Move(duong, cu);
-                        File.Move(duong + ".tai", duong);
                         xong.Add(duong);
+                        File.Move(duong + ".tai", duong);
                     }
                 }
                 catch
