@@ -123,7 +123,7 @@ internal class CuaSoGame : Form
         {
             var cp = base.CreateParams;
             cp.ClassStyle |= NativeWindowApi.CS_DROPSHADOW;
-            cp.Style |= 0x00020000; // WS_MINIMIZEBOX: ẩn được vì viền không có sẵn
+            cp.Style |= NativeWindowApi.WS_MINIMIZEBOX; // ẩn được vì viền không có sẵn
             return cp;
         }
     }
@@ -310,7 +310,7 @@ internal class CuaSoGame : Form
         hFlash = h;
         NativeWindowApi.SetMenu(h, IntPtr.Zero);
         int st = NativeWindowApi.GetWindowLong(h, NativeWindowApi.GWL_STYLE);
-        st &= ~(NativeWindowApi.WS_CAPTION | NativeWindowApi.WS_THICKFRAME | NativeWindowApi.WS_SYSMENU | NativeWindowApi.WS_MINIMIZEBOX | 0x00010000 /* WS_MAXIMIZEBOX */ | NativeWindowApi.WS_POPUP);
+        st &= ~(NativeWindowApi.WS_CAPTION | NativeWindowApi.WS_THICKFRAME | NativeWindowApi.WS_SYSMENU | NativeWindowApi.WS_MINIMIZEBOX | NativeWindowApi.WS_MAXIMIZEBOX | NativeWindowApi.WS_POPUP);
         st |= NativeWindowApi.WS_CHILD;
         NativeWindowApi.SetWindowLong(h, NativeWindowApi.GWL_STYLE, st);
         NativeWindowApi.SetParent(h, vung.Handle);
@@ -327,7 +327,7 @@ internal class CuaSoGame : Form
         hFlash = h;
         NativeWindowApi.SetMenu(h, IntPtr.Zero);
         int st = NativeWindowApi.GetWindowLong(h, NativeWindowApi.GWL_STYLE);
-        st &= ~(NativeWindowApi.WS_CAPTION | NativeWindowApi.WS_THICKFRAME | NativeWindowApi.WS_SYSMENU | NativeWindowApi.WS_MINIMIZEBOX | 0x00010000 /* WS_MAXIMIZEBOX */ | NativeWindowApi.WS_CHILD);
+        st &= ~(NativeWindowApi.WS_CAPTION | NativeWindowApi.WS_THICKFRAME | NativeWindowApi.WS_SYSMENU | NativeWindowApi.WS_MINIMIZEBOX | NativeWindowApi.WS_MAXIMIZEBOX | NativeWindowApi.WS_CHILD);
         st |= NativeWindowApi.WS_POPUP;
         NativeWindowApi.SetWindowLong(h, NativeWindowApi.GWL_STYLE, st);
         NativeWindowApi.SetWindowLong(h, NativeWindowApi.GWL_HWNDPARENT, (int)Handle);

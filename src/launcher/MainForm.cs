@@ -84,8 +84,8 @@ namespace WelbeNor
             get
             {
                 CreateParams cp = base.CreateParams;
-                cp.ClassStyle |= 0x00020000;      // CS_DROPSHADOW
-                cp.Style |= 0x00020000;           // WS_MINIMIZEBOX
+                cp.ClassStyle |= NativeWindowApi.CS_DROPSHADOW;
+                cp.Style |= NativeWindowApi.WS_MINIMIZEBOX;
                 return cp;
             }
         }
