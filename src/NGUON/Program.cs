@@ -22,13 +22,13 @@ namespace WelbeNor
         static void Main(string[] args)
         {
             IsTestMode = Array.IndexOf(args, "--thu") >= 0;
-            bool dangCapNhatTep = Array.IndexOf(args, "--sau-cap-nhat") >= 0;
+            bool sauCapNhat = Array.IndexOf(args, CapNhat.CoSauCapNhat) >= 0;
             // Mỗi chế độ (game thật / thử) được mở riêng một cái
             using (var dang = new Mutex(true, "Local\\WelbeNorLauncher" + (IsTestMode ? "_thu" : ""), out var chayLan1))
             {
                 // Launcher cũ vừa ghi xong bản mới, nó tắt ngay sau đó nên vẫn giữ mutex thêm ít lâu
                 // rồi mới thấy "đang chạy" và... tắt nốt — cửa sổ biến mất đúng lúc tưởng đã xong.
-                if (!chayLan1 && dangCapNhatTep)
+                if (!chayLan1 && sauCapNhat)
                 {
                     try { chayLan1 = dang.WaitOne(15000); }
                     catch (AbandonedMutexException) { chayLan1 = true; }
@@ -49,7 +49,7 @@ namespace WelbeNor
                 string cai = AppDomain.CurrentDomain.BaseDirectory;
                 CapNhat.DeleteOldFiles(cai);
                 // 1) Có launcher mới hơn ⇒ tải rồi khởi chạy bản mới luôn
-                if (CapNhat.Chay(cai, Array.FindAll(args, a => a != "--sau-cap-nhat")))
+                if (CapNhat.Chay(cai, Array.FindAll(args, a => a != CapNhat.CoSauCapNhat)))
                     return;
 
                 // 2) Giải nén thư viện đi kèm ra đĩa
