@@ -45,7 +45,7 @@ namespace WelbeNor
                 Program.PhienBan.ToString(3) + "_" +
                 typeof(Bundle).Module.ModuleVersionId.ToString("N").Substring(0, 8));
 
-            bool tinh = false;
+            bool daGhi = false;
             foreach (var n in names)
             {
                 var dich = Path.Combine(phienBan, n.Substring(TienTo.Length).Replace('/', Path.DirectorySeparatorChar));
@@ -57,12 +57,12 @@ namespace WelbeNor
                     using (var ra = File.Create(tai)) nguon.CopyTo(ra);
                     if (File.Exists(dich)) File.Delete(dich);
                     File.Move(tai, dich);
-                    tinh = true;
+                    daGhi = true;
                 }
             }
 
             // Xoá thư mục phiên bản cũ.
-            if (tinh)
+            if (daGhi)
                 foreach (var d in Directory.GetDirectories(goc))
                     if (!string.Equals(Path.GetFullPath(d).TrimEnd('\\'),
                                        Path.GetFullPath(phienBan).TrimEnd('\\'),
