@@ -116,14 +116,14 @@ internal class GiamSat
     {
         var laFlash = new Dictionary<int, Game>();
         var theoHandle = new Dictionary<long, Game>();
-        var chuAny = new List<IntPtr>();
+        var handleDaMo = new List<IntPtr>();
         try
         {
             foreach (var g in games)
             {
                 IntPtr h = NativeHooks.OpenProcess(0x1000 /* PROCESS_QUERY_LIMITED_INFORMATION */, false, g.Pid);
                 if (h == IntPtr.Zero) continue;
-                chuAny.Add(h);
+                handleDaMo.Add(h);
                 laFlash[g.Pid] = g;
                 theoHandle[h.ToInt64()] = g;
             }
@@ -158,7 +158,7 @@ internal class GiamSat
         }
         finally
         {
-            foreach (var h in chuAny) NativeHooks.CloseHandle(h);
+            foreach (var h in handleDaMo) NativeHooks.CloseHandle(h);
         }
     }
 
