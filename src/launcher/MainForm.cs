@@ -259,11 +259,11 @@ namespace WelbeNor
                     else VaoGame(id, user, mk, true, true);
                     break;
                 case "chuyen":
-                    CuaSoGame cng;
-                    if (game.TryGetValue(user, out cng)) cng.LenTruoc();
+                    CuaSoGame cg;
+                    if (game.TryGetValue(user, out cg)) cg.LenTruoc();
                     break;
                 case "thoat":
-                    if (game.TryGetValue(user, out cng)) cng.Thoat();
+                    if (game.TryGetValue(user, out cg)) cg.Thoat();
                     break;
                 case "xoa":
                     so.Delete(user);
@@ -390,13 +390,13 @@ namespace WelbeNor
                     foreach (var thuMuc2 in Directory.GetDirectories(goc))
                         foreach (var host in hosts)
                         {
-                            var hhost = Path.Combine(thuMuc2, host);
-                            if (!Directory.Exists(hhost)) continue;
+                            var thuMucHost = Path.Combine(thuMuc2, host);
+                            if (!Directory.Exists(thuMucHost)) continue;
                             try
                             {
-                                foreach (var f in new DirectoryInfo(hhost).GetFiles("*", SearchOption.AllDirectories))
+                                foreach (var f in new DirectoryInfo(thuMucHost).GetFiles("*", SearchOption.AllDirectories))
                                 { soFile++; tong += f.Length; }
-                                Directory.Delete(hhost, true);
+                                Directory.Delete(thuMucHost, true);
                             }
                             catch (Exception e) { loi.Add(host + ": " + e.Message); }
                         }
@@ -452,8 +452,8 @@ namespace WelbeNor
 
         void VaoGame(object id, string user, string mk, bool luu, bool nhoMk)
         {
-            CuaSoGame moi;
-            if (game.TryGetValue(user, out moi)) { moi.LenTruoc(); TraLoi(id, true, null, null, new Dictionary<string, object> { { "daChoi", true } }); return; }
+            CuaSoGame cu;
+            if (game.TryGetValue(user, out cu)) { cu.LenTruoc(); TraLoi(id, true, null, null, new Dictionary<string, object> { { "daChoi", true } }); return; }
             if (game.Count >= MainForm.ToiDa) { TraLoi(id, false, null, "Tối đa " + ToiDa + " tài khoản cùng lúc."); return; }
             if (dangMo) { TraLoi(id, false, null, "Đang mở tài khoản khác, chờ chút."); return; }
             if (cfg == null || !File.Exists(cfg.Flash))
