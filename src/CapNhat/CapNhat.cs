@@ -74,7 +74,7 @@ namespace WelbeNor
             string loi = null;
             using (var man = new ManCapNhat(moi))
             {
-                EventHandler hien = async (s, e) =>
+                man.Shown += async (s, e) =>
                 {
                     try
                     {
@@ -85,8 +85,6 @@ namespace WelbeNor
                     catch (Exception ex) { loi = ex.Message; }
                     man.Close();
                 };
-
-                man.Shown += hien;
                 Application.Run(man);
             }
 
