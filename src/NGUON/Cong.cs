@@ -26,7 +26,7 @@ namespace WelbeNor
             }
             try
             {
-                using (var rsp = (HttpWebResponse)req.GetResponse())
+                using (var rsp = req.GetResponse())
                 using (var r = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8))
                     return r.ReadToEnd();
             }
