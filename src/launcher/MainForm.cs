@@ -55,7 +55,7 @@ namespace WelbeNor
             Load += async (s, e) =>
             {
                 await KhoiDongWeb();
-                giamSat = new GiamSat(this, DanhSachGame, (u, t, ct) => ViPham(u, t, ct));
+                giamSat = new GiamSat(this, DanhSachGame, ViPham);
                 giamSat.BatDau();
                 dongHoSong.Tick += (s2, e2) => BaoSong();
                 dongHoSong.Start();
